@@ -18,6 +18,11 @@ namespace BrireLin.Tests
         public SetupForm Form;
         readonly Thread thread;
 
+        static Ui()
+        {
+            Environment.SetEnvironmentVariable("BRIRELIN_BASEURL", Stub.Url);   // 整個測試都連到這台機器上的替身伺服器
+        }
+
         public Ui(bool updater, string exeDir, string pak)
         {
             var shown = new ManualResetEventSlim();

@@ -14,7 +14,7 @@ namespace BrireLin
 {
     class SetupForm : Form
     {
-        const string BaseUrl = "https://dorveren-download.example";
+        static readonly string BaseUrl = Environment.GetEnvironmentVariable("BRIRELIN_BASEURL") ?? "https://dorveren-download.example";
         const string UserAgent = "BrireLin/1.0";
         const int ParallelDownloads = 8;
         const long PieceSize = 8L * 1024 * 1024;
@@ -577,7 +577,7 @@ namespace BrireLin
 
         static string Target(string dir, FileEntry f)
         {
-            return Path.Combine(dir, f.Path.Replace('/', '\\'));
+            return Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar));
         }
 
         void LoadManifest()
@@ -683,7 +683,7 @@ namespace BrireLin
                 if (string.Equals(rname, "這個谷更新器.exe", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(rname, "這個谷版本.txt", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(rname, "這個谷檔案紀錄.json", StringComparison.OrdinalIgnoreCase)) continue;
-                if (File.Exists(Path.Combine(dir, rp.Replace('/', '\\')))) toDelete.Add(rp);
+                if (File.Exists(Path.Combine(dir, rp.Replace('/', Path.DirectorySeparatorChar)))) toDelete.Add(rp);
             }
             SaveRecord(dir);
         }
@@ -692,7 +692,7 @@ namespace BrireLin
         {
             foreach (string rp in toDelete)
             {
-                string p = Path.Combine(dir, rp.Replace('/', '\\'));
+                string p = Path.Combine(dir, rp.Replace('/', Path.DirectorySeparatorChar));
                 try
                 {
                     if (File.Exists(p)) { File.SetAttributes(p, FileAttributes.Normal); File.Delete(p); }
