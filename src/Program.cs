@@ -27,7 +27,8 @@ namespace BrireLin {
             Application.SetCompatibleTextRenderingDefault(false);
 
             string dir = Path.GetDirectoryName(exe);
-            Application.Run(new SetupForm(false, dir, null));
+            string pak = Path.Combine(dir, PakName);
+            Application.Run(new SetupForm(string.Equals(Path.GetFileName(exe), UpdaterName, StringComparison.OrdinalIgnoreCase), dir, File.Exists(pak) ? pak : null));
         }
 
         public static Image LoadImage(string name) {

@@ -4,7 +4,8 @@
 #   /manifest.json（任何查詢字串）：清單
 #   /b/{sha256}：那個片段（或 --setup 檔案）的內容，整段 200，或依 Range: bytes=a-b / bytes=a- 回 206
 # 其他路徑一律 404；每個請求都記在 stderr。
-import argparse, hashlib, json, os, re, sys
+# 加上 --pak OUT 時改當安裝包打包工具的替身：照 ReadPakManifest / ExtractFromPak 讀的格式寫出 .pak 就結束。
+import argparse, hashlib, json, os, re, shutil, struct, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 
@@ -76,8 +77,18 @@ def main():
     p.add_argument("--removed", nargs="*", default=[])
     p.add_argument("--setup")
     p.add_argument("--chunk", type=int, default=16 * 1024 * 1024)
+    p.add_argument("--pak")
     a = p.parse_args()
     manifest, blobs = build(a)
+    if a.pak:
+        # "NGPAK1" 加兩個 0、清單長度（little-endian 64 位元）、清單 JSON，再依清單順序接上每個檔案
+        head = json.dumps(manifest, ensure_ascii=False).encode("utf-8")
+        with open(a.pak, "wb") as out:
+            out.write(b"NGPAK1\0\0" + struct.pack("<q", len(head)) + head)
+            for f in manifest["files"]:
+                with open(os.path.join(a.game_dir, f["p"]), "rb") as src:
+                    shutil.copyfileobj(src, out)
+        return
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     server.manifest = json.dumps(manifest, ensure_ascii=False).encode("utf-8")
     server.blobs = blobs

@@ -73,7 +73,7 @@ namespace BrireLin.Tests
         public string WaitFor(string text, int seconds = 120)
         {
             string s = "";
-            Wait(() => (s = Screen).Contains(text), "畫面一直沒有出現「" + text + "」", seconds);
+            if (!Wait(() => (s = Screen).Contains(text), seconds)) Assert.Fail("畫面一直沒有出現「" + text + "」：\n" + s);
             return s;
         }
 
@@ -89,12 +89,14 @@ namespace BrireLin.Tests
 
         public static void Wait(Func<bool> ok, string why, int seconds = 60)
         {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!ok())
-            {
-                Assert.True(DateTime.Now < end, why);
-                Thread.Sleep(200);
-            }
+            Assert.True(Wait(ok, seconds), why);
+        }
+
+        static bool Wait(Func<bool> ok, int seconds)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); !ok(); Thread.Sleep(200))
+                if (DateTime.Now > end) return false;
+            return true;
         }
 
         public static string TempDir()
