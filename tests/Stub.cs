@@ -19,7 +19,7 @@ namespace BrireLin.Tests
             process = Python(new[] { "--port", Port.ToString() }.Concat(args).ToArray());
             process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             process.BeginErrorReadLine();
-            Ui.Wait(() => Log.Contains("serving"), "替身伺服器沒有啟動：" + Log, 30);
+            Ui.Wait(() => Log.Contains("serving"), "替身伺服器沒有啟動", 30);
         }
 
         public string Log

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// 這些測試共用一個畫面（之後還有同一個伺服器連接埠），一次只跑一個
+// 這些測試共用一個畫面和同一個伺服器連接埠，一次只跑一個
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BrireLin.Tests
