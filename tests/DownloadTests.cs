@@ -37,7 +37,7 @@ namespace BrireLin.Tests
                 Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(dir, f.Substring(game.Length + 1))));
         }
 
-        static string Sha(byte[] b, int offset, int count)
+        internal static string Sha(byte[] b, int offset, int count)
         {
             using (var sha = SHA256.Create())
                 return string.Concat(sha.ComputeHash(b, offset, count).Select(x => x.ToString("x2")));

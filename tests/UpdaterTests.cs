@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,8 +30,8 @@ namespace BrireLin.Tests
 
         static string Sha(string path)
         {
-            using (var sha = SHA256.Create())
-                return string.Concat(sha.ComputeHash(File.ReadAllBytes(path)).Select(x => x.ToString("x2")));
+            byte[] b = File.ReadAllBytes(path);
+            return DownloadTests.Sha(b, 0, b.Length);
         }
 
         [Fact]
@@ -125,7 +124,11 @@ namespace BrireLin.Tests
                 psi.UseShellExecute = false;
                 psi.EnvironmentVariables["BRIRELIN_BASEURL"] = Stub.Url;
                 Process first = Process.Start(psi);
-                Ui.Wait(() => File.Exists(me) && Sha(me) == Sha(setup) && !File.Exists(me + ".old"), "更新器沒有換成新版", 60);
+                Ui.Wait(() =>
+                {
+                    try { return Sha(me) == Sha(setup) && !File.Exists(me + ".old"); }
+                    catch (FileNotFoundException) { return false; }    // 舊版剛移開、新版還沒放上
+                }, "更新器沒有換成新版", 60);
                 Assert.True(first.WaitForExit(30000), "舊版沒有結束");
                 int pid = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(d => d.All(char.IsDigit))
                     .Select(int.Parse).Single(id => Cmdline(id).Contains(me));
