@@ -80,9 +80,9 @@ def main():
     p.add_argument("--pak")
     a = p.parse_args()
     manifest, blobs = build(a)
+    head = json.dumps(manifest, ensure_ascii=False).encode("utf-8")
     if a.pak:
         # "NGPAK1" 加兩個 0、清單長度（little-endian 64 位元）、清單 JSON，再依清單順序接上每個檔案
-        head = json.dumps(manifest, ensure_ascii=False).encode("utf-8")
         with open(a.pak, "wb") as out:
             out.write(b"NGPAK1\0\0" + struct.pack("<q", len(head)) + head)
             for f in manifest["files"]:
@@ -90,7 +90,7 @@ def main():
                     shutil.copyfileobj(src, out)
         return
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
-    server.manifest = json.dumps(manifest, ensure_ascii=False).encode("utf-8")
+    server.manifest = head
     server.blobs = blobs
     sys.stderr.write("serving %s on http://127.0.0.1:%d\n" % (a.game_dir, a.port))
     sys.stderr.flush()

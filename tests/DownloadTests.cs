@@ -17,7 +17,7 @@ namespace BrireLin.Tests
             ui.WaitFor("歡迎來到 這個谷！");
             ui.Click("下一步 >");
             ui.WaitFor("需要空間");
-            ui.Type(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "這個谷"), dir);
+            ui.Type(Ui.DefaultFolder, dir);
             ui.Click("安裝");
             return ui;
         }

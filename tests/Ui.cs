@@ -15,6 +15,8 @@ namespace BrireLin.Tests
     // 在 STA 執行緒上開真正的 SetupForm，像使用者一樣按按鈕、改文字框、讀畫面上的字
     sealed class Ui : IDisposable
     {
+        public static readonly string DefaultFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "這個谷");   // 選擇資料夾頁一開始的路徑
         public SetupForm Form;
         readonly Thread thread;
 

@@ -124,9 +124,10 @@ namespace BrireLin.Tests
                 psi.UseShellExecute = false;
                 psi.EnvironmentVariables["BRIRELIN_BASEURL"] = Stub.Url;
                 Process first = Process.Start(psi);
+                string want = Sha(setup);
                 Ui.Wait(() =>
                 {
-                    try { return Sha(me) == Sha(setup) && !File.Exists(me + ".old"); }
+                    try { return Sha(me) == want && !File.Exists(me + ".old"); }
                     catch (FileNotFoundException) { return false; }    // 舊版剛移開、新版還沒放上
                 }, "更新器沒有換成新版", 60);
                 Assert.True(first.WaitForExit(30000), "舊版沒有結束");

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,9 +12,8 @@ namespace BrireLin.Tests
             {
                 ui.WaitFor("歡迎來到 這個谷！");
                 ui.Click("下一步 >");
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "這個谷");
-                Assert.Contains(folder, ui.WaitFor("需要空間"));
-                ui.Type(folder, "");
+                Assert.Contains(Ui.DefaultFolder, ui.WaitFor("需要空間"));
+                ui.Type(Ui.DefaultFolder, "");
                 ui.Click("安裝");
                 Form box = ui.Dialog("路徑不正確，請重新選擇。");
                 box.Invoke((MethodInvoker)box.Close);
