@@ -19,9 +19,9 @@ namespace BrireLin
         const int ParallelDownloads = 8;
         const long PieceSize = 8L * 1024 * 1024;
 
-        static readonly Color Green = Color.FromArgb(226, 128, 24);
-        static readonly Color DarkGreen = Color.FromArgb(156, 82, 14);
-        static readonly Color Mint = Color.FromArgb(255, 245, 226);
+        static readonly Color Orange = Color.FromArgb(226, 128, 24);
+        static readonly Color DarkOrange = Color.FromArgb(156, 82, 14);
+        static readonly Color Cream = Color.FromArgb(255, 245, 226);
         static readonly Color TextColor = Color.FromArgb(72, 52, 34);
 
         readonly bool updaterMode;
@@ -101,7 +101,7 @@ namespace BrireLin
             // 底部按鈕列
             var bottom = new Panel();
             bottom.SetBounds(240, 400, 480, 60);
-            bottom.BackColor = Mint;
+            bottom.BackColor = Cream;
             Controls.Add(bottom);
             StyleButton(btnRepair, "修復遊戲", false);
             StyleButton(btnBack, "< 上一步", false);
@@ -142,8 +142,8 @@ namespace BrireLin
         {
             b.Text = text;
             b.FlatStyle = FlatStyle.Flat;
-            b.FlatAppearance.BorderColor = primary ? DarkGreen : Color.FromArgb(226, 190, 140);
-            b.BackColor = primary ? Green : Color.White;
+            b.FlatAppearance.BorderColor = primary ? DarkOrange : Color.FromArgb(226, 190, 140);
+            b.BackColor = primary ? Orange : Color.White;
             b.ForeColor = primary ? Color.White : Color.FromArgb(112, 64, 20);
             b.Cursor = Cursors.Hand;
         }
@@ -164,13 +164,13 @@ namespace BrireLin
         {
             var bar2 = new Panel();
             bar2.SetBounds(0, 0, 480, 70);
-            bar2.BackColor = Mint;
+            bar2.BackColor = Cream;
             content.Controls.Add(bar2);
             var t = new Label();
             t.Text = title;
             t.SetBounds(24, 12, 340, 26);
             t.Font = new Font("Microsoft JhengHei UI", 13f, FontStyle.Bold);
-            t.ForeColor = DarkGreen;
+            t.ForeColor = DarkOrange;
             bar2.Controls.Add(t);
             var s = new Label();
             s.Text = sub;
@@ -183,7 +183,7 @@ namespace BrireLin
                 pb.Image = head;
                 pb.SizeMode = PictureBoxSizeMode.Zoom;
                 pb.SetBounds(392, 8, 76, 56);
-                pb.BackColor = Mint;
+                pb.BackColor = Cream;
                 bar2.Controls.Add(pb);
             }
         }
@@ -219,7 +219,7 @@ namespace BrireLin
                 pb.SetBounds(90, 24, 300, 190);
                 content.Controls.Add(pb);
             }
-            AddLabel("歡迎來到 這個谷！", 40, 226, 400, 32, 15f, true, DarkGreen);
+            AddLabel("歡迎來到 這個谷！", 40, 226, 400, 32, 15f, true, DarkOrange);
 
             if (pakPath != null)
             {
@@ -286,7 +286,7 @@ namespace BrireLin
         {
             AddHeader("檢查更新", "這個谷 更新器：保持遊戲在最新版本");
             lblCurrent = AddLabel("目前版本：" + ReadLocalName(), 28, 88, 420, 22, 10.5f, false, TextColor);
-            lblLatest = AddLabel("最新版本：檢查中…", 28, 112, 420, 22, 10.5f, true, DarkGreen);
+            lblLatest = AddLabel("最新版本：檢查中…", 28, 112, 420, 22, 10.5f, true, DarkOrange);
             AddLabel("更新內容：", 28, 142, 200, 20, 9.75f, false, TextColor);
             txtNote = new TextBox();
             txtNote.Multiline = true;
@@ -452,7 +452,7 @@ namespace BrireLin
                 ? (updaterMode ? "這個谷已更新到 " + (latestName == "" ? manifestVersion : latestName) + "。"
                    : ("這個谷已經安裝到：\r\n" + txtPath.Text + "\r\n\r\n桌面已建立「這個谷」捷徑，點兩下就能開始遊戲。\r\n之後遊戲會自己更新，這個下載器可以刪掉。"))
                 : (lastError + "\r\n\r\n" + (updaterMode ? "請重新開啟更新器再試一次。" : "重新執行下載器並選同一個資料夾，會從中斷的地方繼續。"));
-            AddLabel(t, 40, 150, 400, 36, 16f, true, finishedOk ? DarkGreen : Color.Firebrick);
+            AddLabel(t, 40, 150, 400, 36, 16f, true, finishedOk ? DarkOrange : Color.Firebrick);
             AddLabel(body, 42, 196, 420, 130, 9.75f, false, TextColor);
             if (head != null)
             {
