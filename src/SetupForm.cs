@@ -162,21 +162,21 @@ namespace BrireLin
 
         void AddHeader(string title, string sub)
         {
-            var bar2 = new Panel();
-            bar2.SetBounds(0, 0, 480, 70);
-            bar2.BackColor = Cream;
-            content.Controls.Add(bar2);
+            var header = new Panel();
+            header.SetBounds(0, 0, 480, 70);
+            header.BackColor = Cream;
+            content.Controls.Add(header);
             var t = new Label();
             t.Text = title;
             t.SetBounds(24, 12, 340, 26);
             t.Font = new Font("Microsoft JhengHei UI", 13f, FontStyle.Bold);
             t.ForeColor = DarkOrange;
-            bar2.Controls.Add(t);
+            header.Controls.Add(t);
             var s = new Label();
             s.Text = sub;
             s.SetBounds(26, 40, 360, 22);
             s.ForeColor = Color.FromArgb(140, 100, 60);
-            bar2.Controls.Add(s);
+            header.Controls.Add(s);
             if (head != null)
             {
                 var pb = new PictureBox();
@@ -184,7 +184,7 @@ namespace BrireLin
                 pb.SizeMode = PictureBoxSizeMode.Zoom;
                 pb.SetBounds(392, 8, 76, 56);
                 pb.BackColor = Cream;
-                bar2.Controls.Add(pb);
+                header.Controls.Add(pb);
             }
         }
 
@@ -1019,12 +1019,12 @@ namespace BrireLin
                             Interlocked.Add(ref sessionBytes, n);
                             Report(null);
                             // 壅塞偵測：連線超過 15 秒、速度卻不到每條連線平均速度的 1/4，就放棄它改連新連線
-                            double first = watch.Elapsed.TotalSeconds;
-                            if (first > 15)
+                            double elapsed = watch.Elapsed.TotalSeconds;
+                            if (elapsed > 15)
                             {
                                 double all = Math.Max(1, (DateTime.Now - started).TotalSeconds);
                                 double overall = Interlocked.Read(ref sessionBytes) / all / ParallelDownloads;
-                                if (got / first < overall / 4) { req.Abort(); throw new TimeoutException("連線太慢"); }
+                                if (got / elapsed < overall / 4) { req.Abort(); throw new TimeoutException("連線太慢"); }
                             }
                         }
                     }
