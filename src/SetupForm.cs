@@ -310,7 +310,7 @@ namespace BrireLin
         {
             try
             {
-                string[] lines = File.ReadAllLines(Path.Combine(txtPath.Text, "這個谷版本.txt"));
+                string[] lines = File.ReadAllLines(Path.Combine(txtPath.Text, Program.VersionFile));
                 localName = (lines.Length > 0) ? lines[0].Trim() : "";
             }
             catch { localName = ""; }
@@ -680,9 +680,9 @@ namespace BrireLin
             {
                 string rname = Path.GetFileName(rp);
                 if (have.Contains(rp)) continue;                                  // 檔案清單裡又有：別刪
-                if (string.Equals(rname, "這個谷更新器.exe", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(rname, "這個谷版本.txt", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(rname, "這個谷檔案紀錄.json", StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(rname, Program.UpdaterName, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(rname, Program.VersionFile, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(rname, Program.RecordFile, StringComparison.OrdinalIgnoreCase)) continue;
                 if (File.Exists(Path.Combine(dir, rp.Replace('/', Path.DirectorySeparatorChar)))) toDelete.Add(rp);
             }
             SaveRecord(dir);
@@ -713,7 +713,7 @@ namespace BrireLin
             record = new Dictionary<string, object>();
             try
             {
-                string p = Path.Combine(dir, "這個谷檔案紀錄.json");
+                string p = Path.Combine(dir, Program.RecordFile);
                 if (File.Exists(p))
                 {
                     object o = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(p));
@@ -746,7 +746,7 @@ namespace BrireLin
         {
             try
             {
-                string p = Path.Combine(dir, "這個谷檔案紀錄.json");
+                string p = Path.Combine(dir, Program.RecordFile);
                 if (File.Exists(p)) File.SetAttributes(p, FileAttributes.Normal);
                 File.WriteAllText(p, new JavaScriptSerializer().Serialize(record));
                 File.SetAttributes(p, FileAttributes.Hidden);
