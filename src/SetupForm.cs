@@ -1245,8 +1245,8 @@ namespace BrireLin
 
         static string FormatSize(long n)
         {
-            if (n >= 1024L * 1024 * 1024) { double g = n / 1024.0 / 1024 / 1024; return g.ToString("0.00") + " GB"; }
-            if (n >= 1024L * 1024) { double m = n / 1024.0 / 1024; return m.ToString("0.0") + " MB"; }
+            if (n >= 1024L * 1024 * 1024) return (n / 1024.0 / 1024 / 1024).ToString("0.00") + " GB";
+            if (n >= 1024L * 1024) return (n / 1024.0 / 1024).ToString("0.0") + " MB";
             if (n >= 1024) return (n / 1024.0).ToString("0") + " KB";
             return n + " B";
         }
